@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Dratara.Infrastructure.Communication.Epso3Net.Core.Communication.Implementation;
-using Dratara.Infrastructure.Communication.Epso3Net.ResourcesLib;
 using Dratara.Infrastructure.Communication.Racs4Net;
 
 namespace Dratara.Infrastructure.Communication.Epso3Net.Views

@@ -5,9 +5,6 @@ using System.IO.Ports;
 using System.Threading;
 using Dratara.Infrastructure.Communication.Epso3Net.Core.Communication;
 using Dratara.Infrastructure.Communication.Epso3Net.Core.Communication.Implementation;
-using Dratara.Infrastructure.Communication.Epso3Net.ResourcesLib;
-using Dratara.Infrastructure.Communication.Epso3Net.Core.ObjectTypes;
-using Dratara.Infrastructure.Communication.Epso3Net.Core.Objects;
 using Dratara.Infrastructure.Communication.Racs4Net;
 
 namespace Dratara.Infrastructure.Communication.Epso3Net.Views

@@ -8,9 +8,13 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Core.Finder
     {
         public static IEpsoDeviceFinder Create(ConnectionParameters parameters)
         {
-            if (parameters.ConnectionChannel == CommunicationChannelType.Racs4Net)
+            if (parameters.ConnectionChannel == CommunicationChannelType.RS)
             {
                 return new RsEpsoDeviceFinder(parameters);
+            }
+            else if (parameters.ConnectionChannel == CommunicationChannelType.Racs4Net)
+            {
+                return new RacsEpsoDeviceFinder((Racs4NetConnectionParameters)parameters);
             }
             else
             {
