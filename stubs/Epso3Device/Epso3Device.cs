@@ -36,6 +36,17 @@ namespace Epso3Device
         public Dictionary<int, Dictionary<string, string>> Table { get; private set; }
 
         /// <summary>
+        /// Adds the next object with the properties that the views read of it.
+        /// </summary>
+        public void AddObject(string name, string description, string statVal)
+        {
+            Table[Table.Count + 1] = new Dictionary<string, string>
+            {
+                { "NA", name }, { "DE", description }, { "DF", "0" }, { "OT", "0" }, { "CM", string.Empty }, { "SV", statVal }
+            };
+        }
+
+        /// <summary>
         /// Answers a host frame addressed to this device or to 0; null where the device stays silent.
         /// </summary>
         public byte[] Answer(byte[] data)
