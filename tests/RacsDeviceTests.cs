@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -29,7 +30,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Tests
                 { Racs4NetManager = _manager, IPAddress = ip, Port = 2101, CommunicationTimeout = timeout });
         }
 
-        private static void WaitFor(System.Func<bool> condition)
+        private static void WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(10);
         }

@@ -119,7 +119,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Core.Communication
         /// <summary>
         /// CRC-16/CCITT-FALSE (poly 0x1021, init 0xFFFF).
         /// </summary>
-        public static ushort Crc(byte[] data, int offset, int count)
+        private static ushort Crc(byte[] data, int offset, int count)
         {
             ushort crc = 0xFFFF;
             for (int i = offset; i < offset + count; i++)
