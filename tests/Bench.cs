@@ -15,18 +15,26 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Tests
         private readonly Process _socat;
         private readonly Epso3SerialLine _line;
 
-        public Bench()
+        public Bench() : this(true)
+        {
+        }
+
+        /// <summary>
+        /// A pty pair; serve: with the devices 1 and 3 on its DEVICE end, else that end is left to the test.
+        /// </summary>
+        internal Bench(bool serve)
         {
             Directory.CreateDirectory(_folder);
             HostPort = Path.Combine(_folder, "host");
-            string devicePort = Path.Combine(_folder, "device");
-            _socat = Process.Start("socat", "pty,raw,echo=0,link=" + HostPort + " pty,raw,echo=0,link=" + devicePort);
-            for (int i = 0; i < 100 && !(File.Exists(HostPort) && File.Exists(devicePort)); i++) Thread.Sleep(50);
+            DevicePort = Path.Combine(_folder, "device");
+            _socat = Process.Start("socat", "pty,raw,echo=0,link=" + HostPort + " pty,raw,echo=0,link=" + DevicePort);
+            for (int i = 0; i < 100 && !(File.Exists(HostPort) && File.Exists(DevicePort)); i++) Thread.Sleep(50);
             Devices = new[] { Device(1), Device(3) };
-            _line = new Epso3SerialLine(devicePort, 9600, Devices);
+            if (serve) _line = new Epso3SerialLine(DevicePort, 9600, Devices);
         }
 
         public string HostPort { get; private set; }
+        public string DevicePort { get; private set; }
         public Epso3Device.Epso3Device[] Devices { get; private set; }
 
         /// <summary>
@@ -51,7 +59,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Tests
 
         public void Dispose()
         {
-            _line.Dispose();
+            if (_line != null) _line.Dispose();
             _socat.Kill();
             _socat.WaitForExit();
             Directory.Delete(_folder, true);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using Dratara.Infrastructure.Communication.Epso3Net.Core.Communication.Implementation;
 using Dratara.Infrastructure.Communication.Epso3Net.Core.Finder;
 using Dratara.Infrastructure.Communication.Epso3Net.Views;
@@ -47,8 +48,22 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Tests
         }
 
         [Fact]
+        public void FindersSearchAtOnce()
+        {
+            var other = new Racs4NetManager();
+            Bench.Device(4).Attach(other, IPAddress.Parse("127.0.0.14"), 2101, "RACS CPR32-NET", "2.0");
+            var first = Task.Factory.StartNew(() => EpsoDeviceFinderFactory.Create(new Racs4NetConnectionParameters { Racs4NetManager = _manager, CommunicationTimeout = 2000 }).Find(),
+                                              TaskCreationOptions.LongRunning);
+            Thread.Sleep(800);
+            var second = EpsoDeviceFinderFactory.Create(new Racs4NetConnectionParameters { Racs4NetManager = other, CommunicationTimeout = 2000 }).Find();
+            Assert.True(first.Wait(5000));
+            Assert.Equal(new[] { "Controller 1", "Controller 4" }, first.Result.Concat(second).Select(v => v.Description));
+        }
+
+        [Fact]
         public void IdentityAndObjectsAreRead()
         {
+            _device.Table[2]["NA"] = "INP door";
             var view = View("127.0.0.11", 2000);
             var discovered = new List<string>();
             view.ObjectDiscovered += discovered.Add;
@@ -56,9 +71,9 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Tests
             view.Update();
             Assert.Equal(new[] { "DEV 0", "3.1.1", "001", "127.0.0.1:2101" }, new[] { view.Name, view.Firmware, view.SerialNumber, view.DeviceIpPort });
             Assert.Equal(3, view.NumberOfObjects);
-            Assert.Equal(new[] { "INP 1", "OUT A" }, discovered);
+            Assert.Equal(new[] { "INP door", "OUT A" }, discovered);
             Assert.Equal(new[] { ObjectClassCode.Input, ObjectClassCode.Output }, view.Objects.Select(o => o.ClassCode));
-            Assert.Equal(10, view.Objects[1].Position);
+            Assert.Equal(new[] { 0, 10 }, view.Objects.Select(o => o.Position));
         }
 
         [Fact]
@@ -110,7 +125,10 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Tests
             Assert.Equal(1, failed);
             Assert.True(view.ReadObjectProperty(2, "NA", out value));
             Assert.Equal("INP 1", value);
-            Assert.False(View("127.0.0.99", 200).Connect());
+            var absent = View("127.0.0.99", 200);
+            Assert.False(absent.Connect());
+            Bench.Device(9).Attach(_manager, IPAddress.Parse("127.0.0.99"), 2101, "RACS CPR32-NET", "2.0");
+            Assert.True(absent.Connect());
         }
     }
 }

@@ -1,5 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.IO.Ports;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Dratara.Infrastructure.Communication.Epso3Net.Core.Communication;
 using Dratara.Infrastructure.Communication.Epso3Net.Core.Communication.Implementation;
 using Dratara.Infrastructure.Communication.Epso3Net.Core.Finder;
 using Dratara.Infrastructure.Communication.Epso3Net.Views;
@@ -57,6 +62,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Tests
         [Fact]
         public void ObjectsAreRead()
         {
+            _bench.Devices[0].Table[2]["NA"] = "INP door";
             var view = (RsEpsoDeviceView)_finder.Find(1);
             var steps = new List<int>();
             view.OnRsEpsoDeviceViewUpdate += (step, max) => steps.Add(max);
@@ -66,7 +72,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Tests
             Assert.Equal(12, steps.Count);
             Assert.All(steps, max => Assert.Equal(12, max));
             Assert.Equal(new[] { ObjectClassCode.Input, ObjectClassCode.Output }, view.Objects.Select(o => o.ClassCode));
-            Assert.Equal(new[] { 1, 10 }, view.Objects.Select(o => o.Position));
+            Assert.Equal(new[] { 0, 10 }, view.Objects.Select(o => o.Position));
             Assert.Equal(new[] { 2, 3 }, view.Objects.Select(o => o.Index));
             Assert.Equal("Door lock", view.Objects[1].Description);
         }
@@ -106,6 +112,41 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Tests
             Assert.Equal(new byte[] { 2 }, view.AnythingChanged(true));
             Assert.Empty(view.AnythingChanged(true));
             view.Disconnect();
+        }
+
+        [Fact]
+        public void SlowAndLateAnswersGoToTheirOwnRequest()
+        {
+            ThreadPool.SetMinThreads(8, 8);
+            using (var bench = new Bench(false))
+            using (var device = new SerialPort(bench.DevicePort, 9600) { ReadTimeout = 5000 })
+            {
+                device.Open();
+                Func<string, byte[]> answer = value => new Epso3Frame(5, SenderCode.Device, FunctionCode.Read, new Epso3FrameOptions(), value).FrameBytes;
+                var script = Task.Factory.StartNew(() =>
+                {
+                    device.ReadTo("\x03");
+                    // the name comes in two pieces, the first answer of SV after the host has stopped waiting
+                    byte[] name = answer("DEV 0");
+                    device.Write(name, 0, 4);
+                    Thread.Sleep(300);
+                    device.Write(name, 4, name.Length - 4);
+                    device.ReadTo("\x03");
+                    Thread.Sleep(1240);
+                    device.Write(answer("0"), 0, 7);
+                    device.ReadTo("\x03");
+                    device.Write(answer("1"), 0, 7);
+                }, TaskCreationOptions.LongRunning);
+                var view = new RsEpsoDeviceView(new RSConnectionParameters { Port = bench.HostPort, BaudRate = 9600 }, 5);
+                Assert.True(view.Connect());
+                string value;
+                Assert.False(view.ReadObjectProperty(2, "SV", out value));
+                Thread.Sleep(100);
+                Assert.True(view.ReadObjectProperty(3, "SV", out value));
+                Assert.Equal("1", value);
+                script.Wait();
+                view.Disconnect();
+            }
         }
     }
 }

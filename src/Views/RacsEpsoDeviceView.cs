@@ -331,7 +331,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 								val_name = response_parameter;
 								if (val_name.Contains(" "))
 								{
-									val_position = int.Parse(val_name.Substring(val_name.IndexOf(' ') + 1), System.Globalization.NumberStyles.AllowHexSpecifier);
+									int.TryParse(val_name.Substring(val_name.IndexOf(' ') + 1), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.NumberFormatInfo.CurrentInfo, out val_position);
 								}
 								break;
 							case "DE":
@@ -912,6 +912,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 			}
 
 			this._racsManager.RemoveSession(handle);
+			this._sessionHandle = -1;
 
 			this._sessionRejected = true;
 			return;

@@ -173,7 +173,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
                         name = frame.Parameter;
                         if (!name.Contains(" "))
                             continue;
-                        position = int.Parse(name.Substring(name.IndexOf(' ')+1),NumberStyles.AllowHexSpecifier);
+                        int.TryParse(name.Substring(name.IndexOf(' ')+1),NumberStyles.AllowHexSpecifier,NumberFormatInfo.CurrentInfo,out position);
                         break;
                     case "DE":
                         description = frame.Parameter;
@@ -382,6 +382,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
             _waiter = new ManualResetEvent(false);
             _received = new Byte[0];
             _stop = false;
+            _serialPort.DiscardInBuffer();
             _serialPort.Write(dataToSend, 0, dataToSend.Length);
             _waiter.WaitOne(1200);
             _stop = true;
@@ -398,14 +399,17 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
             {
                 var length = _serialPort.BytesToRead;
 
-                _received = new Byte[length];
-
-                _serialPort.Read(_received, 0, _received.Length);
+                var received = _received;
+                Array.Resize(ref received, received.Length + length);
+                _serialPort.Read(received, received.Length - length, length);
+                _received = received;
             }
             catch (Exception)
             {
             }
-            _waiter.Set();
+            Epso3Frame frame;
+            if (Epso3Frame.TryParse(_received, out frame))
+                _waiter.Set();
         }
 
         private void CloseSerialPort()

@@ -14,8 +14,8 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Core.Finder
 
         private readonly Racs4NetConnectionParameters _currentConnectionParameters;
         private List<Device> _list;
-        private static Timer _searchTimer;
-        private static AutoResetEvent _searchEvent;
+        private Timer _searchTimer;
+        private AutoResetEvent _searchEvent;
 
         #endregion
 
@@ -40,7 +40,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Core.Finder
             }
         }
 
-        private static void SearchTimerCallback(object state)
+        private void SearchTimerCallback(object state)
         {
             _searchEvent.Set();
         }
