@@ -298,7 +298,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 			this.UpdateDevice();
 			this.Objects = new List<IEpsoObjectView>();
 
-			string[] propes = { "NA", "DE", "DF", "OT", "CM", "SV" };
+			string[] properties = { "NA", "DE", "DF", "OT", "CM", "SV" };
 			for (int objNo = 2; objNo <= this.NumberOfObjects; objNo++)
 			{
 				string val_name = string.Empty;
@@ -312,7 +312,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 
 				string response_parameter = string.Empty;
 
-				foreach(string prop in propes)
+				foreach(string prop in properties)
 				{ 
 
 				this.EpsoReadTransaction(objNo, prop, out var frame);
@@ -386,9 +386,9 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 		{
 			string response_parameter = string.Empty;
 
-			string[] propes = { "NA", "OB", "DE", "DF", "OT", "CM", "SV", "FI", "HA", "OB", "ID", "BR", "SN", "CC", "IP" };
+			string[] properties = { "NA", "OB", "DE", "DF", "OT", "CM", "SV", "FI", "HA", "OB", "ID", "BR", "SN", "CC", "IP" };
 
-			foreach (string prop in propes)
+			foreach (string prop in properties)
 			{
 
 				this.EpsoReadTransaction(1, prop, out var frame);
@@ -794,9 +794,9 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 		/// <param name="data">The received data frame.</param>
 		private void DataFrameReceived(int handle, byte[] data)
 		{
-			int debugParam0;
-			string debugParam1;
-			string debugParam2;
+			int objectIndex;
+			string property;
+			string value;
 
 			// Select session
 			if (handle != this._sessionHandle)
@@ -818,25 +818,25 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 				if (frame.Function == FunctionCode.OPC)
 				{
 					string[] opc = frame.Parameter.Split(new char[] { ':' });
-					if (opc.Length < 2 || !int.TryParse(opc[0], System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.NumberFormatInfo.CurrentInfo, out debugParam0))
+					if (opc.Length < 2 || !int.TryParse(opc[0], System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.NumberFormatInfo.CurrentInfo, out objectIndex))
 					{
 						this._logger.Trace(".parse error");
 						return; // => wait new frame 
 					}
-					debugParam1 = opc[1].ToString();
-					debugParam2 = frame.Parameter.Replace(opc[0] + ":" + opc[1] + ":", "");
+					property = opc[1].ToString();
+					value = frame.Parameter.Replace(opc[0] + ":" + opc[1] + ":", "");
 
-					if (debugParam1 == "SV")
+					if (property == "SV")
 					{
-						var thread2 = new Thread(() =>
+						var thread = new Thread(() =>
 						{
-							this.PropertyChanged(debugParam0, debugParam1, debugParam2);
+							this.PropertyChanged(objectIndex, property, value);
 							return;
 						});
-						thread2.Start();
+						thread.Start();
 					}
 
-					if (this._readParamObNo != debugParam0 || this._readParamProperty != debugParam1)
+					if (this._readParamObNo != objectIndex || this._readParamProperty != property)
 					{
 						this._logger.Trace(".OPC_other_object");
 						return; // => wait new frame 
