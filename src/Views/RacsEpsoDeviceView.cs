@@ -40,7 +40,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 
 		private const int SESSION_REQUEST_TIMEOUT = 12000;
 
-		private Dratara.Infrastructure.Communication.Epso3Net.Core.Communication.Implementation.Racs4NetConnectionParameters _currentConnectionParameters;
+		private Racs4NetConnectionParameters _currentConnectionParameters;
 
 		private readonly NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
 		private Racs4NetManager _racsManager;
@@ -72,7 +72,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 		/// Initializes a new instance of the <see cref="RacsEpsoDeviceView"/> class.
 		/// </summary>
 		/// <param name="connectionParameters">The connection parameters.</param>
-		public RacsEpsoDeviceView(Dratara.Infrastructure.Communication.Epso3Net.Core.Communication.Implementation.Racs4NetConnectionParameters connectionParameters)
+		public RacsEpsoDeviceView(Racs4NetConnectionParameters connectionParameters)
 		{
 			ClassCode = ObjectClassCode.Device;
 
@@ -459,13 +459,12 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 		}
 		#region Private transaction-related methods
 
-		private bool EpsoReadTransaction(int objectNo, string property, out Core.Communication.Epso3Frame frame)
+		private bool EpsoReadTransaction(int objectNo, string property, out Epso3Frame frame)
 		{
 			frame = null;
 
 			// Construct frame.
 			byte[] frameBytes = FrameFactory.CreateReadObjectPropertyFrame(this.Id, objectNo, property);
-			byte endToken = frameBytes[4];
 			/*
 			 *  For debugging
 			 */
@@ -485,7 +484,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 			return !frame.Options.Error;
 		}
 
-		private bool EpsoSetTransaction(int objectNo, string property, string value, out Core.Communication.Epso3Frame frame)
+		private bool EpsoSetTransaction(int objectNo, string property, string value, out Epso3Frame frame)
 		{
 			frame = null;
 
@@ -548,7 +547,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 
 		#region Implementation of ICommunicationClientPart
 
-		public Dratara.Infrastructure.Communication.Epso3Net.Core.Communication.Implementation.ConnectionParameters ConnectionParameters
+		public ConnectionParameters ConnectionParameters
 		{
 			get { return this._currentConnectionParameters; }
 		}
@@ -577,22 +576,22 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 
 		private bool RequestSession()
 		{
-			this._logger.Info($"Device: {((LanConnectionParameters)this._currentConnectionParameters).IPAddress}. Request session. Timeout: {this._currentConnectionParameters.CommunicationTimeout}");
+			this._logger.Info($"Device: {this._currentConnectionParameters.IPAddress}. Request session. Timeout: {this._currentConnectionParameters.CommunicationTimeout}");
 
 			// Open session
 			if (this._sessionHandle == -1)
 			{
 				this._sessionHandle = this._racsManager.GetSessionHandle(
-									IPAddress.Parse(((LanConnectionParameters)this._currentConnectionParameters).IPAddress),
-									((LanConnectionParameters)this._currentConnectionParameters).Port,
-									IPAddress.Parse(((LanConnectionParameters)this._currentConnectionParameters).IPAddress),
-									((LanConnectionParameters)this._currentConnectionParameters).Port);
+									IPAddress.Parse(this._currentConnectionParameters.IPAddress),
+									this._currentConnectionParameters.Port,
+									IPAddress.Parse(this._currentConnectionParameters.IPAddress),
+									this._currentConnectionParameters.Port);
 			}
 			else
 			{
 				if (this._racsManager.GetSessionState(this._sessionHandle) == SessionState.Normal)
 				{
-					this._logger.Trace($"Device: {((LanConnectionParameters)this._currentConnectionParameters).IPAddress}. Request session: session in normal state");
+					this._logger.Trace($"Device: {this._currentConnectionParameters.IPAddress}. Request session: session in normal state");
 					return true;
 				}
 			}
@@ -603,7 +602,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 			this._sessionReleased = false;
 			Stopwatch sw = new Stopwatch();
 
-			this._logger.Trace($"Device: {((LanConnectionParameters)this._currentConnectionParameters).IPAddress}. Request session: RACSManager.RequestSession");
+			this._logger.Trace($"Device: {this._currentConnectionParameters.IPAddress}. Request session: RACSManager.RequestSession");
 			this._racsManager.RequestSession(this._sessionHandle);
 			sw.Start();
 			while (!this._sessionAccepted && !this._sessionRejected && !this._sessionTimedout && sw.Elapsed.TotalMilliseconds <= SESSION_REQUEST_TIMEOUT)
@@ -613,18 +612,18 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 
 			if (this._sessionTimedout || this._sessionRejected || sw.Elapsed.TotalMilliseconds > SESSION_REQUEST_TIMEOUT)
 			{
-				this._logger.Warn($"Device: {((LanConnectionParameters)this._currentConnectionParameters).IPAddress}. Request session. Session timeout or session rejected");
+				this._logger.Warn($"Device: {this._currentConnectionParameters.IPAddress}. Request session. Session timeout or session rejected");
 				return false;
 			}
-			this._logger.Trace($"Device: {((LanConnectionParameters)this._currentConnectionParameters).IPAddress}. Request session. Get session config");
+			this._logger.Trace($"Device: {this._currentConnectionParameters.IPAddress}. Request session. Get session config");
 
 			// Read SessionConfig and set it to racsManager
 			var sessionConfig = this._racsManager.GetSessionConfig(this._sessionHandle);
 			sessionConfig.SendingTimeout = 250;
 			sessionConfig.SessionTimeout = this._currentConnectionParameters.CommunicationTimeout;
-			this._logger.Trace($"Device: {((LanConnectionParameters)this._currentConnectionParameters).IPAddress}. Request session. Set session config");
+			this._logger.Trace($"Device: {this._currentConnectionParameters.IPAddress}. Request session. Set session config");
 			this._racsManager.SetSessionConfig(this._sessionHandle, sessionConfig);
-			this._logger.Info($"Device: {((LanConnectionParameters)this._currentConnectionParameters).IPAddress}. Request session. SUCCESS");
+			this._logger.Info($"Device: {this._currentConnectionParameters.IPAddress}. Request session. SUCCESS");
 			return true;
 		}
 
@@ -823,7 +822,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
 						this._logger.Trace(".parse error");
 						return; // => wait new frame 
 					}
-					property = opc[1].ToString();
+					property = opc[1];
 					value = frame.Parameter.Replace(opc[0] + ":" + opc[1] + ":", "");
 
 					if (property == "SV")

@@ -430,7 +430,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Views
                 }
             }
             _serialPort = new SerialPort(CurrentConnectionParameters.Port,
-                                         (int) CurrentConnectionParameters.BaudRate)
+                                         CurrentConnectionParameters.BaudRate)
                           {
                               ReadTimeout = 500,
                               WriteTimeout = 500

@@ -82,8 +82,7 @@ namespace Dratara.Infrastructure.Communication.Epso3Net.Core.Finder
                 parameters.CommunicationTimeout = _currentConnectionParameters.CommunicationTimeout;
 
                 RacsEpsoDeviceView device = new RacsEpsoDeviceView(parameters);
-                bool isConnected = device.Connect();
-                if (isConnected)
+                if (device.Connect())
                 {
                     device.UpdateDevice();
                     device.Disconnect();
