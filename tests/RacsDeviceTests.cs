@@ -13,7 +13,7 @@ using Xunit;
 namespace Dratara.Infrastructure.Communication.Epso3Net.Tests
 {
     /// <summary>
-    /// The RACS4 network jobs, with stand-in devices attached to a Racs4Net stand-in of each test's own.
+    /// Device finding and property access through RACS4, with stand-in devices attached to a Racs4Net stand-in of each test's own.
     /// </summary>
     public class RacsDeviceTests
     {

@@ -13,7 +13,7 @@ using Xunit;
 namespace Dratara.Infrastructure.Communication.Epso3Net.Tests
 {
     /// <summary>
-    /// The serial-line jobs, over a socat pty pair with the stand-in devices 1 and 3 on it.
+    /// Device finding and property access on a serial line, over a socat pty pair with the stand-in devices 1 and 3 on it.
     /// </summary>
     public class RsDeviceTests : IClassFixture<Bench>
     {
